@@ -69,5 +69,43 @@ namespace AlnoVex.Common
     		return ;
     	}
 
+    	/// <summary>
+    	/// deserializes the settings from xml file
+    	/// </summary>
+    	/// <param name="Status"></param>
+    	/// <param name="ErrMsg"></param>
+    	public  ALDLMSettings  LoadSettings(out int Status, out string ErrMsg)
+    	{
+    		Status = 0; ErrMsg = "";
+    		if (CurrentFolder == "") 
+    		  	SetCurrentFolderForService();
+    		string SampleFile = CurrentFolder + "\\Settings.xml";
+
+    		ALDLMSettings settings = null;
+    		XmlSerializer serializer = new XmlSerializer (typeof(ALDLMSettings));
+    		StreamReader reader = null;
+    		try 
+    		{
+    			reader = new StreamReader (SampleFile);
+    			settings = (ALDLMSettings)serializer.Deserialize (reader);
+    			reader.Close ();
+    		
+    		} 
+    		catch (Exception exc) 
+    		{
+    			string msg=string.Format("Exception loading License Manager settings from file {0} : {1}", SampleFile, exc.ToString());
+    			AlnoVex.Helpers.AppEventLogger.LogEvent("CYSATIXLicenseServer",msg,System.Diagnostics.EventLogEntryType.Error);
+    			Status=-1;
+    			ErrMsg=msg;
+    			settings = new ALDLMSettings();
+    		} 
+    		finally 
+    		{
+    			if (reader != null)
+    				reader.Close ();
+    		}
+    		return settings;
+    	}
+
     }
 }
