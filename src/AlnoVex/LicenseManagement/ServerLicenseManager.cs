@@ -19,11 +19,11 @@ namespace AlnoVex.LicenseManagement
     {
         public string WorkingFolder = "C:\\CYSATIXLicenseServer";
         public bool UseWebAPI = false;
-        internal string EncryptionKey1 = "ENCRYPTION_KEY_1_PLACEHOLDER";
-        internal string EncryptionKey2 = "ENCRYPTION_KEY_2_PLACEHOLDER";
-        internal string EncryptionKey3 = "ENCRYPTION_KEY_3_PLACEHOLDER";
-        internal string EncryptionKey4 = "ENCRYPTION_KEY_4_PLACEHOLDER";
-        internal string EncryptionKey5 = "ENCRYPTION_KEY_5_PLACEHOLDER";
+        internal string EncryptionKey1 = "ENCRYPTION_KEY_1_PLACEHOLDER_AES";
+        internal string EncryptionKey2 = "ENCRYPTION_KEY_2_PLACEHOLDER_AES";
+        internal string EncryptionKey3 = "ENCRYPTION_KEY_3_PLACEHOLDER_AES";
+        internal string EncryptionKey4 = "ENCRYPTION_KEY_4_PLACEHOLDER_AES";
+        internal string EncryptionKey5 = "ENCRYPTION_KEY_5_PLACEHOLDER_AES";
 
         /// <summary>
         /// gets the current license data and packs it in the ComputerData object
