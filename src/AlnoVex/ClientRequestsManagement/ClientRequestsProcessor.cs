@@ -644,7 +644,7 @@ namespace AlnoVex.ClientRequestsManagement
         }
 
         /// <summary>
-        /// Request layout, one CRLF-separated line each: [0] computer, [1] Windows user, [2] app
+        /// Request layout, one line each: [0] computer, [1] Windows user, [2] app
         /// user, [3] client time, [4] hash, [5] app name, each encrypted with its own key. Status 0
         /// means valid, -2 too few lines, -3 hash mismatch, -1 any exception.
         /// </summary>
@@ -659,7 +659,7 @@ namespace AlnoVex.ClientRequestsManagement
                 step = "Reading license request file " + RequestFileName;
                 string fileContent = FileIOHelper.ReadStringFromFile(RequestFileName, 4, 10, settings.ClientRequestReadDelayMs);
 
-                string[] lines = fileContent.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                string[] lines = fileContent.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 
                 if (lines.Length < 5)
                 {

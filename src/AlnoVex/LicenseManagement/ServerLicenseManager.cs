@@ -204,7 +204,7 @@ namespace AlnoVex.LicenseManagement
                 string FileContents = FileIOHelper.ReadStringFromFile(FileName);
 
                 progress = "Processing site code file lines";
-                string[] data_line = FileContents.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                string[] data_line = FileContents.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
                 if (data_line.Length < 8)
                 {
                     Status = -2; // wrong file - invalid format error
@@ -410,7 +410,7 @@ namespace AlnoVex.LicenseManagement
                 Status = 0; // success from here
 
                 LicenseData ldata = new LicenseData();
-                string[] data_line = FileContents.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                string[] data_line = FileContents.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
                 if (data_line.Length < 11)
                 {
                     Status = -2; // wrong file - invalid format error
@@ -852,7 +852,7 @@ namespace AlnoVex.LicenseManagement
 
                 status = 0;
 
-                string[] data_line = FileContents.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                string[] data_line = FileContents.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
                 if (data_line.Length < 7)
                 {
                     status = -2; // wrong file - invalid format error
@@ -1069,7 +1069,7 @@ namespace AlnoVex.LicenseManagement
 
                 status = 0;
 
-                string[] data_line = FileContents.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                string[] data_line = FileContents.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 
                 string line_data;
                 StringBuilder sb = new StringBuilder();
