@@ -33,6 +33,9 @@ namespace LicenseServer.Tests
             Processor.MaxConcurrentConnectionsByType.TryAdd("GENERAL", new LicenseSettingsStatistics { Name = "GENERAL", MaxConcurrentConnections = limit });
             Directory.CreateDirectory(ProductFolder);
             Processor.Start();
+            // the worker clears the folder of requests as it starts: ask only after that
+            while (Processor.UsageLogRecords == null)
+                Thread.Sleep(10);
         }
 
         public string ProductFolder { get { return Path.Combine(WorkingFolder, "GENERAL"); } }
@@ -75,11 +78,16 @@ namespace LicenseServer.Tests
             return WaitForAnswer(file + ".law");
         }
 
-        public static string[] WaitForAnswer(string file)
+        public static string WaitFor(string file)
         {
             for (int i = 0; i < 500 && !File.Exists(file); i++)
                 Thread.Sleep(20);
-            string[] answer = File.ReadAllLines(file);
+            return file;
+        }
+
+        public static string[] WaitForAnswer(string file)
+        {
+            string[] answer = File.ReadAllLines(WaitFor(file));
             File.Delete(file);
             return answer;
         }
