@@ -97,7 +97,12 @@ namespace LicenseServer.Tests
         /// </summary>
         public static int StatusOf(string[] answer)
         {
-            return int.Parse(PRIDETRAEncryptionHelper.Decrypt(answer[5], "<ENCRYPTION_KEY_5>").Substring(17));
+            return StatusOf(answer[5]);
+        }
+
+        public static int StatusOf(string statusLine)
+        {
+            return int.Parse(PRIDETRAEncryptionHelper.Decrypt(statusLine, "<ENCRYPTION_KEY_5>").Substring(17));
         }
 
         public void Dispose()
