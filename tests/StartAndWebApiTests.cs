@@ -10,6 +10,7 @@ using AlnoVex.ClientRequestsManagement;
 using AlnoVex.Common;
 using AlnoVex.Helpers;
 using AlnoVex.LicenseManagement;
+using AlnoVex.ServiceMonitor;
 using JalteRo.WebApi;
 using Newtonsoft.Json;
 using Xunit;
@@ -148,6 +149,34 @@ namespace LicenseServer.Tests
             StatusResponse status = JsonConvert.DeserializeObject<StatusResponse>(response.Content.ReadAsStringAsync().Result);
             Assert.Equal(2, status.MaxConcurrentConnections);
             Assert.Equal(api.Engine.WorkingFolder, status.WorkingFolder);
+        }
+
+        [Fact]
+        public void Monitor_GetsTheRunningEnginesStatus_FromFilesAndWebApi()
+        {
+            Assert.Equal(0, Engine.StatusOf(api.Engine.Ask("monpc", Engine.Request("MONPC", "user1", DateTime.Now))));
+            var monitor = new ServiceMonitorHelper { WorkingFolder = api.Engine.WorkingFolder };
+            StatusResponse status; int code; string errMsg;
+
+            monitor.GetServiceStatus(out status, out code, out errMsg);
+            Assert.Equal(0, code);
+            Assert.Equal(2, status.MaxConcurrentConnections);
+            Assert.Contains(status.ActiveClientConnections, c => c.ComputerName == "MONPC");
+
+            status = monitor.GetServiceStatusWebApi(api.Url).Result;
+            Assert.Equal(0, status.GlobalLicenseStatus);
+            Assert.Equal(2, status.MaxConcurrentConnections);
+            Assert.Contains(status.ActiveClientConnections, c => c.ComputerName == "MONPC");
+        }
+
+        [Fact]
+        public void Monitor_WithoutEngine_GetsStatusMinus1()
+        {
+            var monitor = new ServiceMonitorHelper { WorkingFolder = Engine.NewFolder() };
+            Directory.CreateDirectory(Path.Combine(monitor.WorkingFolder, "GENERAL"));
+            StatusResponse status; int code; string errMsg;
+            monitor.GetServiceStatus(out status, out code, out errMsg);
+            Assert.Equal(-1, code);
         }
     }
 }

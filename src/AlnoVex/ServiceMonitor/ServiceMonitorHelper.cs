@@ -18,7 +18,7 @@ namespace AlnoVex.ServiceMonitor
     {
         public String WorkingFolder = "C:\\CYSATIXLicenseServer";
         
-        public String GeneralLicenseFolder = "30352B2A38612A";
+        public String GeneralLicenseFolder = "7B243E357F2723";
 
         /// <summary>
         /// constructor
