@@ -22,7 +22,7 @@ namespace JalteRo.Common
         /// </summary>
         /// <param name="key">unique key</param>
         /// <param name="obj">object to save</param>
-        void Set(string key, object obj, long ExpirationSeconds = 0);
+        void Set(string key, object obj, long ExpirationSeconds = 600);
 
         /// <summary>
         /// Get object from cache
