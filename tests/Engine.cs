@@ -50,13 +50,13 @@ namespace LicenseServer.Tests
         /// <summary>
         /// The six request lines as ReadClientRequestFromFile reads them, hash over the first four.
         /// </summary>
-        public static string[] Request(string computer, string user, DateTime clientTime, string appUser = "app-user")
+        public static string[] Request(string computer, string user, DateTime clientTime)
         {
             string[] lines =
             {
                 PRIDETRAEncryptionHelper.Encrypt(computer, "<ENCRYPTION_KEY_1>"),
                 PRIDETRAEncryptionHelper.Encrypt(user, "<ENCRYPTION_KEY_2>"),
-                PRIDETRAEncryptionHelper.Encrypt(appUser, "<ENCRYPTION_KEY_3>"),
+                PRIDETRAEncryptionHelper.Encrypt("app-user", "<ENCRYPTION_KEY_3>"),
                 PRIDETRAEncryptionHelper.Encrypt(clientTime.ToString("yyyyMMdd HH:mm:ss"), "<ENCRYPTION_KEY_4>"),
                 null,
                 PRIDETRAEncryptionHelper.Encrypt("GENERAL", "<ENCRYPTION_KEY_5>"),
