@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -82,11 +84,14 @@ namespace LicenseServer.Tests
             string folder = Engine.NewFolder();
             int status; string errMsg;
             new SettingsManager().SaveSettings(new ALDLMSettings { WorkingFolder = folder }, out status, out errMsg);
+            // Mono's file-backed event log, so the logged reason can be read back
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(folder, "EventLog"));
             try
             {
                 var processor = new ClientRequestsProcessor();
                 Assert.Equal(-1, LicenseServerFacade.InitializeClientRequestsProcessor(processor));
                 Assert.StartsWith("License file not found", processor.GlobalLicenseErrorMessage);
+                Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(), e => e.Message == processor.GlobalLicenseErrorMessage);
                 processor.Start();
                 Thread.Sleep(200);
                 Assert.Equal(ClientRequestsProcessor.LMStatus.lmsInactive, processor.Status);
@@ -100,6 +105,7 @@ namespace LicenseServer.Tests
             }
             finally
             {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
                 // Settings.xml back to the hosted engine's folder
                 new SettingsManager().SaveSettings(api.Engine.Processor.settings, out status, out errMsg);
             }

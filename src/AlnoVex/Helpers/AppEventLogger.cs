@@ -15,7 +15,7 @@ namespace AlnoVex.Helpers
                 {
                     EventLog.CreateEventSource(src, "Application");
                 }
-                EventLog log = new EventLog("CYSATIXLicenseServer", ".", src);
+                EventLog log = new EventLog("Application", ".", src);
                 log.WriteEntry(message, type);
             }
             catch (Exception e)

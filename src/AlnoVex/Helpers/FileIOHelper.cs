@@ -92,7 +92,7 @@ namespace AlnoVex.Helpers
         /// <param name="FileName">Имя файла</param>
         /// <param name="MaxAttempts">Максимальная кол-во попыток чтения</param>
         /// <param name="DelayMs">Задержка между попытками, если они не последние</param>
-        /// <param name="DelayMsLastAttempt">Задержка в ПОСЛЕДНЕЙ неудачной попытке</param>
+        /// <param name="DelayMsLastAttempt">Задержка перед ПОСЛЕДНЕЙ попыткой</param>
         /// <returns>Считываемая строка</returns>
         public static string ReadStringFromFile(string FileName, int MaxAttempts, int DelayMs, int DelayMsLastAttempt)
         {
@@ -116,8 +116,8 @@ namespace AlnoVex.Helpers
                     }
                     catch (Exception exc)
                     {
-                        if (i <= MaxAttempts)
-                            System.Threading.Thread.Sleep((i == MaxAttempts) ? DelayMsLastAttempt : DelayMs);
+                        if (i < MaxAttempts)
+                            System.Threading.Thread.Sleep((i == MaxAttempts - 1) ? DelayMsLastAttempt : DelayMs);
                         else
                             throw new Exception(string.Format("Error {0} - {1}", stage, exc.ToString()), exc);//throw the last exception
                     }

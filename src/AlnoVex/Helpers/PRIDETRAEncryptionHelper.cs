@@ -77,8 +77,8 @@ namespace AlnoVex.Helpers
         public static string Hash(string str)
         {
             string ss = "";
-            char h = str[0];
-            for (int i = 1; i < str.Length; i++)
+            char h = '\0';
+            for (int i = 0; i < str.Length; i++)
             {
                 char s = str[i];
                 h = (char)(s ^ h);

@@ -117,7 +117,7 @@ namespace AlnoVex.ServiceMonitor
                     statusResponse = JsonConvert.DeserializeObject<StatusResponse>(responseBody);
                 }
 
-                if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
+                if (statusResponse != null && response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     response.EnsureSuccessStatusCode();
                 }
