@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Runtime.Caching;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Http.SelfHost;
 using AlnoVex.ClientRequestsManagement;
 using AlnoVex.Common;
@@ -15,6 +18,7 @@ using AlnoVex.LicenseManagement;
 using AlnoVex.ServiceMonitor;
 using JalteRo.WebApi;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LicenseServer.Tests
@@ -142,9 +146,23 @@ namespace LicenseServer.Tests
             Assert.Equal(HttpStatusCode.OK, api.Post("ClientLRQFile", request).StatusCode);
 
             string file = Path.Combine(api.Engine.WorkingFolder, "OTHER",
-                request.ComputerName + "__" + request.WindowsUserName + "__" + request.WindowsUserName + "__" + request.CurrentClientDateTime + ".lrq");
+                request.ComputerName + "__" + request.WindowsUserName + "__" + request.AppUserName + "__" + request.CurrentClientDateTime + ".lrq");
             Assert.Equal(new[] { request.ComputerName, request.WindowsUserName, request.AppUserName, request.CurrentClientDateTime, request.DataHash },
                 File.ReadAllLines(file));
+        }
+
+        [Fact]
+        public void ConcurrentLogouts_AllReachTheSharedLogoutList()
+        {
+            var logoutList = new Dictionary<string, LicenseInfo>();
+            var storage = new MemoryCache("RunTimeLangCachedStorage");
+            storage.Set("logoutList", logoutList, DateTimeOffset.MaxValue);
+            MemoryCache.Default.Set("RunTimeLangCachedStorage", storage, DateTimeOffset.MaxValue);
+            Parallel.For(0, 5000, i => new ClientFileMngr().LogoutUser(JObject.FromObject(new LicenseInfo
+            {
+                ComputerName = PRIDETRAEncryptionHelper.Encrypt("PC" + i, "<computer-name-key>"), AppName = "GENERAL",
+            })));
+            Assert.Equal(5000, logoutList.Count);
         }
 
         [Fact]

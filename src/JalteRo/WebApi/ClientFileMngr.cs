@@ -72,12 +72,11 @@ namespace JalteRo.WebApi
 
         /// <summary>
         /// Request (.lrq) and answer (.law) files share this base name, which is how an answer is
-        /// matched to its request. WindowsUserName appears twice and AppUserName not at all, so two
-        /// app users on the same machine and account with the same client time map to one file.
+        /// matched to its request.
         /// </summary>
         private String CreateFileNameFromLicenseInfo(LicenseInfo info)
         {
-            String fileName = info.ComputerName + "__" + info.WindowsUserName + "__" + info.WindowsUserName + "__" + info.CurrentClientDateTime;
+            String fileName = info.ComputerName + "__" + info.WindowsUserName + "__" + info.AppUserName + "__" + info.CurrentClientDateTime;
             return fileName;
         }
 
@@ -104,9 +103,13 @@ namespace JalteRo.WebApi
                     // The "logoutList" entry is assumed to be present; if it is missing,
                     // loginListD is null and ContainsKey throws.
                     Dictionary<string, LicenseInfo> loginListD =fdm.Get(cashKeyID) as Dictionary<string, LicenseInfo>;
-                    if (!loginListD.ContainsKey(key))
+                    // The cached list is shared by every request thread.
+                    lock (loginListD)
                     {
-                        loginListD.Add(key, info);
+                        if (!loginListD.ContainsKey(key))
+                        {
+                            loginListD.Add(key, info);
+                        }
                     }
                 }
             }
