@@ -759,7 +759,7 @@ namespace AlnoVex.ClientRequestsManagement
                 string archFileName = RequestFileName.Replace(WorkingFolder, WorkingFolder + @"\Archive");
                 try
                 {
-                    var dinfo = Directory.CreateDirectory(Path.GetDirectoryName(archFileName));
+                    Directory.CreateDirectory(Path.GetDirectoryName(archFileName));
                     if (File.Exists(archFileName)) File.Delete(archFileName);
                     File.Copy(RequestFileName, archFileName);
                 }

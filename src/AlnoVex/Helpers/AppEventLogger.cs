@@ -8,14 +8,13 @@ namespace AlnoVex.Helpers
     {
         public static void LogEvent(string Source, string message, EventLogEntryType type)
         {
-            string src = Source;
             try
             {
-                if (!EventLog.SourceExists(src))//пишем в лог событий windows
+                if (!EventLog.SourceExists(Source))//пишем в лог событий windows
                 {
-                    EventLog.CreateEventSource(src, "Application");
+                    EventLog.CreateEventSource(Source, "Application");
                 }
-                EventLog log = new EventLog("Application", ".", src);
+                EventLog log = new EventLog("Application", ".", Source);
                 log.WriteEntry(message, type);
             }
             catch (Exception e)

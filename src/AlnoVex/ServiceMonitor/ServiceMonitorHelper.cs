@@ -104,11 +104,10 @@ namespace AlnoVex.ServiceMonitor
         public async Task<StatusResponse> GetServiceStatusWebApi(String url)
         {
             StatusResponse statusResponse = new StatusResponse();
-            var baseUri = url;
             HttpClient client = new HttpClient();
             try
             {
-                HttpResponseMessage response = await client.GetAsync(baseUri + "api/ClientLicenseFile/GetStatistics?path=" + GeneralLicenseFolder);
+                HttpResponseMessage response = await client.GetAsync(url + "api/ClientLicenseFile/GetStatistics?path=" + GeneralLicenseFolder);
                 if (response != null)
                 {
                     string responseBody = await response.Content.ReadAsStringAsync();

@@ -37,7 +37,6 @@ namespace JalteRo.WebApi
         protected internal String GetWorkingFolder(out int lStatus, out string lErrMsg)
         {
             String WorkingFolder = String.Empty;
-            ObjectCache cash = MemoryCache.Default;
             lStatus = 0;
             lErrMsg = String.Empty;
             AlnoVex.Common.SettingsManager settings = new AlnoVex.Common.SettingsManager();
@@ -86,7 +85,6 @@ namespace JalteRo.WebApi
         protected internal void LogoutUser(JObject data)
         {
             LicenseInfo info = FromJObject2BO(data);
-            ObjectCache cash = MemoryCache.Default;
             String cashKeyID= "logoutList";
 
             info.ComputerName = AlnoVex.Helpers.PRIDETRAEncryptionHelper.Decrypt(info.ComputerName, "<computer-name-key>");
@@ -195,8 +193,7 @@ namespace JalteRo.WebApi
 
         public String GetDecryptedAppFolder(String App)
         {
-            String strResult = AlnoVex.Helpers.PRIDETRAEncryptionHelper.Decrypt(App, "<app-folder-key>");
-            return strResult;
+            return AlnoVex.Helpers.PRIDETRAEncryptionHelper.Decrypt(App, "<app-folder-key>");
         }
 
         /// <summary>

@@ -121,7 +121,6 @@ namespace JalteRo.WebApi.Controllers
         public Task<HttpResponseMessage> GetStatistics(string path)
         {
             String error = String.Empty;
-            string ErrMsg = String.Empty;
             int Status = 0;
             StatusResponse info = ClientMngr.GetStatictics(path, out Status, out error);
             // A timed-out status (Status -1 with a response object) is still returned with 200;
