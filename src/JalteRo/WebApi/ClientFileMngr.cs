@@ -85,7 +85,7 @@ namespace JalteRo.WebApi
         protected internal void LogoutUser(JObject data)
         {
             LicenseInfo info = FromJObject2BO(data);
-            String cashKeyID= "logoutList";
+            String cacheKeyID= "logoutList";
 
             info.ComputerName = AlnoVex.Helpers.PRIDETRAEncryptionHelper.Decrypt(info.ComputerName, "<computer-name-key>");
             info.WindowsUserName = AlnoVex.Helpers.PRIDETRAEncryptionHelper.Decrypt(info.WindowsUserName, "<windows-user-key>");
@@ -99,14 +99,14 @@ namespace JalteRo.WebApi
                 if (fdm != null)
                 {
                     // The "logoutList" entry is assumed to be present; if it is missing,
-                    // loginListD is null and ContainsKey throws.
-                    Dictionary<string, LicenseInfo> loginListD =fdm.Get(cashKeyID) as Dictionary<string, LicenseInfo>;
+                    // logoutList is null and ContainsKey throws.
+                    Dictionary<string, LicenseInfo> logoutList =fdm.Get(cacheKeyID) as Dictionary<string, LicenseInfo>;
                     // The cached list is shared by every request thread.
-                    lock (loginListD)
+                    lock (logoutList)
                     {
-                        if (!loginListD.ContainsKey(key))
+                        if (!logoutList.ContainsKey(key))
                         {
-                            loginListD.Add(key, info);
+                            logoutList.Add(key, info);
                         }
                     }
                 }
